@@ -97,9 +97,9 @@ internal static class DesktopFiles {
 
   internal static string Within(string root, string relative) {
     string full = Path.GetFullPath(Path.Combine(root, relative));
-    // The separator is appended so that a sibling such as "C:\app2" is not treated as inside
-    // "C:\app".
-    if (!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("Unsafe SYNENIA path.");
+    // The platform's separator is appended so that a sibling such as "C:\app2" is not treated as
+    // inside "C:\app".
+    if (!full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Unsafe SYNENIA path.");
     NoLinks(full);
     return full;
   }
@@ -322,8 +322,9 @@ internal sealed class DesktopManagement {
 
 internal static class Browser {
   internal static void Open(string url) {
-    var info = new ProcessStartInfo(url);
-    info.UseShellExecute = true;
+    // On Unix the URL goes to xdg-open as one quoted argument, since Mono cannot shell-open it.
+    var info = Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", DesktopFiles.Quote(url)) : new ProcessStartInfo(url);
+    info.UseShellExecute = Environment.OSVersion.Platform != PlatformID.Unix;
     using (var process = Process.Start(info)) { }
   }
 }
