@@ -82,7 +82,8 @@ const routes = {
   },
   'POST /api/connect-start': (req, res, s) => {
     session(req);
-    if (s.connectState !== 'auth_required') throw new Fault(409, 'CONFLICT', '지금은 PC 연결을 시작할 수 없습니다.');
+    // One connect flow at a time: another one can start once the open one is confirmed or expired.
+    if (s.connectState !== 'auth_required' || [...flows.values()].some((f) => f.expiresAt > Date.now())) throw new Fault(409, 'CONFLICT', '지금은 PC 연결을 시작할 수 없습니다.');
     const flow = token(), confirm = String(randomInt(10000)).padStart(4, '0'), expiresAt = Date.now() + 5 * 60000;
     flows.set(flow, { confirm, expiresAt });
     send(res, 200, { url: `${process.env.SYNENIA_CONNECT_URL || origin}/connect?flow=${flow}`, confirm, expiresAt });
