@@ -80,17 +80,21 @@ internal static class Lab {
     for (var end = DateTime.UtcNow.AddSeconds(seconds); !done(); Thread.Sleep(100)) if (DateTime.UtcNow > end) throw new TimeoutException("Condition not met in " + seconds + " s.");
   }
 
-  /// <summary>Runs the body on a new thread with a Windows Forms message loop and waits for it.</summary>
+  static SynchronizationContext ui;
+
+  /// <summary>
+  /// Runs the body on the one Windows Forms thread of the test run (Mono's Windows Forms keeps a
+  /// single message loop) and waits for it.
+  /// </summary>
   internal static void OnUi(Func<Task> body) {
-    Exception failure = null;
-    var thread = new Thread(() => {
-      SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-      body().ContinueWith(t => { failure = t.Exception; Application.ExitThread(); }, TaskScheduler.FromCurrentSynchronizationContext());
-      Application.Run();
-    });
-    thread.SetApartmentState(ApartmentState.STA); thread.Start();
-    Assert.True(thread.Join(120000));
-    if (failure != null) throw failure;
+    if (ui == null) {
+      var ready = new ManualResetEvent(false);
+      var thread = new Thread(() => { ui = new WindowsFormsSynchronizationContext(); SynchronizationContext.SetSynchronizationContext(ui); ready.Set(); Application.Run(); }) { IsBackground = true };
+      thread.SetApartmentState(ApartmentState.STA); thread.Start(); ready.WaitOne();
+    }
+    var done = new TaskCompletionSource<bool>();
+    ui.Post(_ => { try { body().ContinueWith(t => { if (t.Exception != null) done.SetException(t.Exception.InnerExceptions); else done.SetResult(true); }); } catch (Exception e) { done.SetException(e); } }, null);
+    Assert.True(done.Task.Wait(120000));
   }
 
   /// <summary>Waits without blocking the message loop of the calling UI thread.</summary>

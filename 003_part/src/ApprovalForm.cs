@@ -78,7 +78,7 @@ internal sealed class ApprovalForm : Form {
     login.Click += async (s,e) => await Login();
     approve.Click += async (s,e) => await Decide(true);
     reject.Click += async (s,e) => await Decide(false);
-    web.Click += delegate { if(taskId!="") try{string url=origin+"/?taskId="+Uri.EscapeDataString(taskId);if(Environment.OSVersion.Platform==PlatformID.Unix)Process.Start("xdg-open","\""+url+"\"");else Process.Start(url);}catch{} };
+    web.Click += delegate { if(taskId!="") try{string url=origin+"/?taskId="+Uri.EscapeDataString(taskId);if(Environment.OSVersion.Platform==PlatformID.Unix)Process.Start(new ProcessStartInfo("xdg-open","\""+url+"\""){UseShellExecute=false});else Process.Start(url);}catch{} };
     later.Click += delegate { Hide(); };
     acknowledge.CheckedChanged += delegate { UpdateApprove(); };
     modeConsent.CheckedChanged += delegate { UpdateApprove(); };
