@@ -30,9 +30,12 @@ function send(res, status, body, headers = {}) {
   res.end(JSON.stringify(body));
 }
 
-function signIn(res, accountKey) {
-  const sid = token(), csrf = token(), s = load();
-  sessions.set(sid, { csrf, csrfUntil: Date.now() + (s.csrfTtlMs || 15 * 60000), until: Date.now() + 24 * 3600000, accountKey });
+const csrfUntil = (s) => Date.now() + (s.csrfTtlMs || 15 * 60000);
+
+// Opens a session for the PC's account, with the settings the request already loaded.
+function signIn(res, s) {
+  const sid = token(), csrf = token(), accountKey = s.account;
+  sessions.set(sid, { csrf, csrfUntil: csrfUntil(s), until: Date.now() + 24 * 3600000, accountKey });
   send(res, 200, { csrf, accountKey }, { 'Set-Cookie': `sid=${sid}; Path=/; HttpOnly; SameSite=Strict` });
 }
 
@@ -60,11 +63,11 @@ const routes = {
     if (body.code !== s.bootstrapCode) throw new Fault(401, 'UNAUTHORIZED', '설정 코드가 올바르지 않습니다.');
     Object.assign(s, { setupDone: true, name: body.name, roots: body.roots }); save(s);
     if (existsSync(join(data, 'bootstrap.dpapi'))) unlinkSync(join(data, 'bootstrap.dpapi'));
-    signIn(res, s.account);
+    signIn(res, s);
   },
   'POST /api/desktop-login': (req, res, s, body) => {
     if (body.code !== s.desktopCode) throw new Fault(401, 'UNAUTHORIZED', '로그인 코드가 올바르지 않습니다.');
-    signIn(res, s.account);
+    signIn(res, s);
   },
   'POST /api/login': (req, res, s, body) => {
     if (lockedUntil > Date.now()) throw new Fault(429, 'RATE_LIMITED', '잠시 후 다시 시도해 주세요.');
@@ -72,12 +75,12 @@ const routes = {
       if (++failures >= 5) { failures = 0; lockedUntil = Date.now() + 60000; }
       throw new Fault(401, 'UNAUTHORIZED', '비밀번호가 올바르지 않습니다.');
     }
-    failures = 0; signIn(res, s.account);
+    failures = 0; signIn(res, s);
   },
   'POST /api/session/refresh': (req, res, s) => {
     if (req.headers['x-nolda-refresh'] !== '1') throw new Fault(403, 'FORBIDDEN', '허용되지 않은 요청입니다.');
     const current = session(req, false);
-    Object.assign(current, { csrf: token(), csrfUntil: Date.now() + (s.csrfTtlMs || 15 * 60000), accountKey: s.account });
+    Object.assign(current, { csrf: token(), csrfUntil: csrfUntil(s), accountKey: s.account });
     send(res, 200, { csrf: current.csrf, accountKey: current.accountKey });
   },
   'POST /api/connect-start': (req, res, s) => {
