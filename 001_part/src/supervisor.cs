@@ -95,7 +95,7 @@ internal static class Supervisor {
     // quoted agent path. Otherwise agent.pid is left in place and a fresh engine starts.
     try{if(p.HasExited){p.Dispose();return null;}if(!String.Equals(p.MainModule.FileName,node,StringComparison.OrdinalIgnoreCase)){p.Dispose();Log("stale_pid_preserved",pid,0);return null;}
     using(var o=new ManagementObject("Win32_Process.Handle='"+pid+"'")){if(Convert.ToString(o["CommandLine"]).IndexOf("\""+agent+"\"",StringComparison.OrdinalIgnoreCase)<0){p.Dispose();Log("stale_pid_preserved",pid,0);return null;}}
-    return p;}catch{p.Dispose();throw;}
+    return p;}catch(System.ComponentModel.Win32Exception){p.Dispose();Log("stale_pid_preserved",pid,0);return null;}catch{p.Dispose();throw;}
   }
   static void StopChild(){if(child==null)return;try{if(!child.HasExited){
     string runId=null;
