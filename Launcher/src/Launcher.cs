@@ -49,7 +49,6 @@ internal static class DesktopLauncher {
   }
 
 }
-#region desktop logger
 
 internal static class DesktopLogger {
   internal static void Log(string root, string message) {
@@ -61,10 +60,6 @@ internal static class DesktopLogger {
     } catch { }
   }
 }
-
-#endregion
-
-#region desktop files
 
 internal static class DesktopFiles {
   internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 1048576 };
@@ -124,7 +119,7 @@ internal static class DesktopFiles {
     var files = manifest["files"] as object[];
     if (files == null) throw new InvalidDataException("Invalid installed manifest.");
     // Single throws when the manifest lists the name zero times or more than once.
-    var expected = System.Linq.Enumerable.Single(System.Linq.Enumerable.Cast<System.Collections.Generic.Dictionary<string, object>>(files), x => Convert.ToString(x["path"]) == name);
+    var expected = files.Cast<System.Collections.Generic.Dictionary<string, object>>().Single(x => Convert.ToString(x["path"]) == name);
     string file = Within(versionRoot, name);
     if (HashFile(file) != Convert.ToString(expected["sha256"])) throw new InvalidDataException("Installed helper checksum mismatch.");
     return file;
@@ -152,10 +147,6 @@ internal static class DesktopFiles {
     if (File.Exists(file)) File.Replace(temp, file, null); else File.Move(temp, file);
   }
 }
-
-#endregion
-
-#region desktop listener
 
 internal static class DesktopListener {
   [System.Runtime.InteropServices.DllImport("iphlpapi.dll", SetLastError = true)]
@@ -188,20 +179,16 @@ internal static class DesktopListener {
         // swapped back. For example, 47831 (0xBAD7) is read as 0xD7BA and swapped to 0xBAD7.
         int rowPort = ((int)row.Port & 0xff) << 8 | ((int)row.Port >> 8 & 0xff);
         if (rowPort != port) continue;
-        string address = new System.Net.IPAddress((long)row.Address).ToString();
+        string address = new System.Net.IPAddress(row.Address).ToString();
         if (root != null) DesktopLogger.Log(root, "Matches: found port=" + port + ", row.Pid=" + row.Pid + ", addr=" + address);
         // A match needs the same process id and a listener on loopback or on any address. A
         // listener on this port owned by another process does not match.
-        if ((long)row.Pid == pid && (address == "127.0.0.1" || address == "0.0.0.0")) return true;
+        if (row.Pid == pid && (address == "127.0.0.1" || address == "0.0.0.0")) return true;
       }
       return false;
     } finally { System.Runtime.InteropServices.Marshal.FreeHGlobal(pointer); }
   }
 }
-
-#endregion
-
-#region desktop management
 
 internal sealed class DesktopManagement {
   internal readonly string Root;
@@ -243,8 +230,8 @@ internal sealed class DesktopManagement {
       // false.
       using (var pinned = Process.GetProcessById(processId)) {
         if (pinned.HasExited) { DesktopLogger.Log(Root, "Healthy: pinned.HasExited = true"); return false; }
-      string version = Path.Combine(Root, "versions", DesktopFiles.Current(Root));
-      string node = Path.Combine(version, "node.exe"), entry = Path.Combine(version, "commander.mjs");
+        string version = Path.Combine(Root, "versions", DesktopFiles.Current(Root));
+        string node = Path.Combine(version, "node.exe"), entry = Path.Combine(version, "commander.mjs");
         try {
           using (var search = new System.Management.ManagementObjectSearcher("SELECT ExecutablePath,CommandLine FROM Win32_Process WHERE ProcessId=" + processId))
           foreach (System.Management.ManagementObject item in search.Get()) {
@@ -316,10 +303,6 @@ internal sealed class DesktopManagement {
   }
 }
 
-#endregion
-
-#region desktop launcher
-
 internal static class Browser {
   internal static void Open(string url) {
     // On Unix the URL goes to xdg-open as one quoted argument, since Mono cannot shell-open it.
@@ -329,13 +312,7 @@ internal static class Browser {
   }
 }
 
-#endregion
-
-#region local fault
-
 internal sealed class LocalFault : Exception {
   internal readonly string Code;
   internal LocalFault(string code, string message) : base(message) { Code = code; }
 }
-
-#endregion
