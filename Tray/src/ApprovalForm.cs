@@ -84,7 +84,7 @@ internal sealed class ApprovalForm : Form {
     modeConsent.CheckedChanged += delegate { UpdateApprove(); };
     // Any mode change clears the consent box, so consent always refers to the mode now selected.
     // Review mode needs no consent, so the box is hidden for it.
-    RadioButton[] modes=new RadioButton[]{reviewMode,directMode,fullMode};foreach(RadioButton d in modes)d.CheckedChanged+=delegate{modeConsent.Checked=false;modeConsent.Visible=!reviewMode.Checked;UpdateApprove();};
+    foreach(RadioButton mode in new[]{reviewMode,directMode,fullMode})mode.CheckedChanged+=delegate{modeConsent.Checked=false;modeConsent.Visible=!reviewMode.Checked;UpdateApprove();};
     // Only the user's close is turned into a hide. Shutdown and other close reasons still close
     // the form.
     FormClosing += delegate(object s, FormClosingEventArgs e) { if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } };
@@ -133,7 +133,7 @@ internal sealed class ApprovalForm : Form {
       object[] rows=r.Item2.ContainsKey("tasks")?r.Item2["tasks"] as object[]:null;Dictionary<string,object> task=null;int pending=0;
       // Every REQUESTED or REVIEWING task is counted, and the last one in the list is shown.
       // Entries that are not objects yield an empty state and are skipped.
-      if(rows!=null)foreach(object d in rows){Dictionary<string,object> i=d as Dictionary<string,object>;string state=Str(i,"state");if(state=="REQUESTED"||state=="REVIEWING"){pending++;task=i;}}
+      if(rows!=null)foreach(object row in rows){Dictionary<string,object> item=row as Dictionary<string,object>;string state=Str(item,"state");if(state=="REQUESTED"||state=="REVIEWING"){pending++;task=item;}}
       if(task==null){taskId="";Hide();return;}
       // The task is rendered from this response rather than from the state list.
       var reviewed=await Send(HttpMethod.Post,"/api/review",new Dictionary<string,object>{{"id",Str(task,"id")}});
@@ -147,11 +147,11 @@ internal sealed class ApprovalForm : Form {
     // A missing or empty kind falls through to the file branch below.
     var a=t["action"] as Dictionary<string,object>;string kind=Str(a,"kind");StringBuilder b=new StringBuilder();string title;
     if(kind=="command"){title="명령 실행";b.AppendLine(Str(a,"command"));b.AppendLine("작업 위치: "+Str(a,"cwd"));}
-    else if(kind=="git"){title="Git "+Label(Str(a,"operation"));b.AppendLine("저장소: "+Str(a,"path"));if(Str(a,"message")!="")b.AppendLine("메시지: "+Str(a,"message"));if(Str(a,"branch")!="")b.AppendLine("브랜치: "+Str(a,"branch"));}
+    else if(kind=="git"){title="Git "+OperationName(Str(a,"operation"));b.AppendLine("저장소: "+Str(a,"path"));if(Str(a,"message")!="")b.AppendLine("메시지: "+Str(a,"message"));if(Str(a,"branch")!="")b.AppendLine("브랜치: "+Str(a,"branch"));}
     else if(kind=="session"){title=Str(a,"operation")=="input"?"프로세스 입력":"프로세스 종료";if(Str(a,"input")!="")b.AppendLine("정확한 입력:\n"+Str(a,"input"));}
     else if(kind=="setting"){title="NOLDA 실행 설정 변경";b.AppendLine(Str(a,"key")+" = "+Str(a,"value"));}
     else if(kind=="agent"){title="AI 에이전트 작업 시작";string agent=Str(a,"agent");b.AppendLine("에이전트: "+(agent=="cursor"?"Cursor Agent":agent=="codex"?"Codex":"Claude Code"));b.AppendLine("작업 폴더: "+Str(a,"cwd"));b.AppendLine("작업 내용:");b.AppendLine(Str(a,"task"));b.AppendLine();if(agent=="cursor"){b.AppendLine("허용: 작업 폴더 안 파일 수정, Cursor 설정에서 허용한 명령");b.AppendLine("차단: 파일 삭제, 작업 폴더 밖 쓰기, 그 밖의 명령(강제 실행 없음)");}else if(agent=="codex"){b.AppendLine("허용: 작업 폴더 안 파일 수정과 명령 실행(Codex 샌드박스)");b.AppendLine("차단: 작업 폴더 밖 파일 쓰기, 커밋(.git), 네트워크(git push, npm install, 다운로드)");}else{b.AppendLine("허용: 폴더 안 파일 수정, 빌드·테스트, git add·commit");b.AppendLine("차단: git push, 삭제, 배포, 네트워크 도구, 그 밖의 명령");}}
-    else{title="파일 "+Label(Str(a,"operation"));b.AppendLine("대상: "+Str(a,"path"));if(Str(a,"destination")!="")b.AppendLine("이동 위치: "+Str(a,"destination"));}
+    else{title="파일 "+OperationName(Str(a,"operation"));b.AppendLine("대상: "+Str(a,"path"));if(Str(a,"destination")!="")b.AppendLine("이동 위치: "+Str(a,"destination"));}
     var preview=t.ContainsKey("preview")?t["preview"] as Dictionary<string,object>:null;if(preview!=null&&preview.ContainsKey("session") && preview["session"] is Dictionary<string,object>){var s=(Dictionary<string,object>)preview["session"];b.AppendLine("대상 프로세스: "+Str(s,"pid"));b.AppendLine("원래 명령: "+Str(s,"command"));b.AppendLine("시작 위치: "+Str(s,"cwd"));}
     // Long diffs are cut to 4000 characters with a trailing ellipsis.
     if(preview!=null&&Str(preview,"diff")!=""){string d=Str(preview,"diff");if(d.Length>4000)d=d.Substring(0,4000)+"\n…";b.AppendLine();b.AppendLine(d);}
@@ -176,14 +176,14 @@ internal sealed class ApprovalForm : Form {
       Tuple<int,Dictionary<string,object>> r;
       // Approval first re-requests review of the task. If that fails, its status drives the error
       // handling and approve is never sent.
-      if(ok){var review=await Send(HttpMethod.Post,"/api/review",new Dictionary<string,object>{{"id",taskId}});r=review;if(review.Item1==200){
+      if(ok){r=await Send(HttpMethod.Post,"/api/review",new Dictionary<string,object>{{"id",taskId}});if(r.Item1==200){
         var body=new Dictionary<string,object>{{"id",taskId}};if(needsAck)body["acknowledgedUserScope"]=acknowledge.Checked;
         if(modeScope!=""){body["choice"]=new Dictionary<string,object>{{"mode",SelectedApprovalMode},{"scope",modeScope},{"acknowledged",modeConsent.Checked}};}
         r=await Send(HttpMethod.Post,"/api/approve",body);}
       }else r=await Send(HttpMethod.Post,"/api/cancel",new Dictionary<string,object>{{"id",taskId},{"reject",true}});
       // An expired session skips the LoadNext below and shows the login panel instead.
       if(r.Item1==401){busy=false;ShowLogin("로그인 시간이 지났습니다. 비밀번호를 다시 입력해 주세요.");return;}
-      if(r.Item1!=200){string message=r.Item2.ContainsKey("error")&&r.Item2["error"] is Dictionary<string,object>?Str((Dictionary<string,object>)r.Item2["error"],"message"):"작업을 처리하지 못했습니다.";error=message;}
+      if(r.Item1!=200)error=r.Item2.ContainsKey("error")&&r.Item2["error"] is Dictionary<string,object>?Str((Dictionary<string,object>)r.Item2["error"],"message"):"작업을 처리하지 못했습니다.";
     }catch{error="NOLDA Agent에 연결하지 못했습니다.";}
     finally{busy=false;approve.Text="승인";reject.Text="거절";reject.Enabled=true;UpdateApprove();UseWaitCursor=false;}
     // After a failure the next task is still loaded. The warning is shown only while the window is
@@ -218,7 +218,7 @@ internal sealed class ApprovalForm : Form {
   /// <summary>
   /// Unknown operations are shown as their raw name.
   /// </summary>
-  static string Label(string operation){switch(operation){case "create":return "생성";case "write":return "수정";case "append":return "추가 쓰기";case "edit":return "텍스트 교체";case "mkdir":return "폴더 생성";case "move":return "이동";case "delete":return "삭제";case "restore":return "복구";case "document":return "문서 편집";case "commit":return "커밋";case "fetch":return "원격 조회";case "pull":return "가져오기";case "push":return "원격에 반영(push)";case "branch":return "브랜치 생성";case "switch":return "브랜치 전환";default:return operation;}}
+  static string OperationName(string operation){switch(operation){case "create":return "생성";case "write":return "수정";case "append":return "추가 쓰기";case "edit":return "텍스트 교체";case "mkdir":return "폴더 생성";case "move":return "이동";case "delete":return "삭제";case "restore":return "복구";case "document":return "문서 편집";case "commit":return "커밋";case "fetch":return "원격 조회";case "pull":return "가져오기";case "push":return "원격에 반영(push)";case "branch":return "브랜치 생성";case "switch":return "브랜치 전환";default:return operation;}}
   /// <summary>
   /// Yields "" for a null dictionary, a missing key or a null value, so callers never get null.
   /// </summary>
