@@ -167,8 +167,7 @@ internal sealed class ConnectWindow : System.Windows.Forms.Form {
         close.Click += delegate { Close(); };
         CancelButton = close;
         Controls.AddRange(new System.Windows.Forms.Control[] { guide, code, status, reopen, close });
-        // Watch checks this flag once per loop, so polling stops within one health call plus 1.5
-        // s.
+        // Watch checks this flag once per loop, so polling stops within one health call plus 1.5 s.
         FormClosed += delegate { closed = true; };
         Shown += delegate {
             // Opened on Shown, so the number is on screen before the browser appears.

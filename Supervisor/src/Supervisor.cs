@@ -18,14 +18,14 @@ internal static class Supervisor {
   [DllImport("kernel32.dll",SetLastError=true)] static extern IntPtr OpenProcess(int access,bool inherit,int pid);
   [DllImport("kernel32.dll",SetLastError=true)] static extern bool CloseHandle(IntPtr handle);
   [DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern bool QueryFullProcessImageName(IntPtr handle,int flags,StringBuilder name,ref int size);
-  [DllImport("ntdll.dll")] static extern int NtQueryInformationProcess(IntPtr handle,int klass,IntPtr buffer,int length,out int returned);
+  [DllImport("ntdll.dll")] static extern int NtQueryInformationProcess(IntPtr handle,int informationClass,IntPtr buffer,int length,out int returned);
   [StructLayout(LayoutKind.Sequential)] struct UnicodeString{public ushort Length;public ushort MaximumLength;public IntPtr Buffer;}
   [STAThread] static int Main(string[] args){
     if(args.Length==2 && args[0]=="--identify") return Identify(args[1]);
     if(args.Length!=1) return 2;
     root=Path.GetFullPath(args[0]);
     data=Path.Combine(root,"data");
-    string sha;using(var _s=SHA256.Create())sha=BitConverter.ToString(_s.ComputeHash(Encoding.UTF8.GetBytes(root.ToLowerInvariant()))).Replace("-","");
+    string sha;using(var hasher=SHA256.Create())sha=BitConverter.ToString(hasher.ComputeHash(Encoding.UTF8.GetBytes(root.ToLowerInvariant()))).Replace("-","");
     // The name joins the user's SID with a hash of the lowercased full root, so each user and
     // folder gets one instance. A second instance exits with 0.
     bool owner;using(var mutex=new Mutex(true,"Local\\SYNENIA.Supervisor."+WindowsIdentity.GetCurrent().User.Value+"."+sha,out owner)){
